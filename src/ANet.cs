@@ -396,6 +396,9 @@ namespace DradaTo.AUtils
                         if (!itrim.Contains("127.0.0.1"))
                         {
                             var aarr = itrim.Split(' ');
+                            // Persistent Routes rows have four fields; only five-field active rows count.
+                            if (aarr.Length < 5)
+                                continue;
                             gw = aarr[2];
                             sb.AppendLine("cand-gw=" + gw);
                             // int.Parse throws if the fifth field of a matching row is not an

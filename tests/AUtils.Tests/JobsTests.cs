@@ -74,9 +74,11 @@ namespace DradaTo.AUtils.Tests
             form.stsNet.bOsXp = true;
 
             form.act_connect();
+            // The route added with -p now also stands in route PRINT's four-field Persistent Routes rows.
+            form.act_connect();
 
             Assert.Contains("===route_prepare= 1", form.tb_log.Text);
-            Assert.Contains("10.1.0.0/16 via 172.17.0.1 dev SABT1 metric 1001", sh("ip -4 route"));
+            Assert.Contains("10.1.0.0/16 via 172.17.0.1 dev SABT1 proto static metric 1001", sh("ip -4 route"));
         }
 
         [Theory]
