@@ -106,6 +106,7 @@ namespace DradaTo.AUtils
                 Application.DoEvents();
             }
             while (!cmd.WaitForExit(1000));
+            cmd.Dispose();
         }
 
 
@@ -219,6 +220,7 @@ namespace DradaTo.AUtils
             p.Start();
 
             var sout = p.StandardOutput.ReadToEnd();
+            p.Dispose();
             sb.AppendLine(sout);
         }
 
@@ -239,6 +241,8 @@ namespace DradaTo.AUtils
             p.Start();
 
             var sout = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            p.Dispose();
             sb.AppendLine(sout);
 
             return sout;

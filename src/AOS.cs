@@ -42,12 +42,11 @@ namespace DradaTo.AUtils
         {
             var serror = string.Empty;
             // An empty separator array splits on any whitespace, so tabs and runs of spaces both
-            // separate fields. A line with an inline comment has more than two fields and is
-            // marked malformed.
+            // separate fields. Aliases and an inline comment after the name are ignored.
             var arr = ri.sraw.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
-            if (arr.Length != 2)
+            if (arr.Length < 2)
             {
-                serror = "len!=2";
+                serror = "len<2";
             }
             else
             {
