@@ -43,7 +43,7 @@ namespace DradaTo.AUtils
                 // table; the other branch binds the route to the interface index with "if".
                 if (stnet.bOsXp)
                 {
-                    stcmd += string.Format(" -p add {0} {1}  {2} metric {3} ", routeIp, mask, stnet.ifGateway, stnet.iMetirc);
+                    stcmd += string.Format(" -p add {0} {1}  {2} metric {3} ", routeIp, mask, stnet.ifGateway, stnet.iMetric);
                 }
                 else
                 {
@@ -407,7 +407,7 @@ namespace DradaTo.AUtils
                             sb.AppendLine("cand-gw=" + gw);
                             // int.Parse throws if the fifth field of a matching row is not an
                             // integer.
-                            stsNet.iMetirc = int.Parse(aarr[4]);
+                            stsNet.iMetric = int.Parse(aarr[4]);
                         }
                     }
                 }

@@ -9,7 +9,7 @@ namespace DradaTo.AUtils
     {
         public bool bOsXp;
         public string ifGateway;
-        public int iMetirc;
+        public int iMetric;
         public int ifId;
     }
 
