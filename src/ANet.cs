@@ -294,9 +294,9 @@ namespace DradaTo.AUtils
                 }
 
                 var r = intr_conv_net(itrim);
-                if (r.aaferrror != string.Empty)
+                if (r.aaferror != string.Empty)
                 {
-                    sb.AppendLine("myxgw-conv-err=" + r.aaferrror);
+                    sb.AppendLine("myxgw-conv-err=" + r.aaferror);
                     sb.AppendLine(itrim);
                     sb.AppendLine("======");
                     continue;
@@ -317,7 +317,7 @@ namespace DradaTo.AUtils
             string gw = null;
             if (xrtcand != null)
             {
-                if (xrtcand.aaferrror == string.Empty)
+                if (xrtcand.aaferror == string.Empty)
                 {
                     gw = xrtcand.Gateway;
                 }
@@ -346,21 +346,21 @@ namespace DradaTo.AUtils
         }
 
         /// <summary>
-        /// Expects "dest mask gateway interface metric". aaferrror stays non-empty ("length= N", or
+        /// Expects "dest mask gateway interface metric". aaferror stays non-empty ("length= N", or
         /// "n.a." when the metric is not an integer) unless all five fields parse.
         /// </summary>
         public static xosrout intr_conv_net(string sin)
         {
 
             var xrt = new xosrout();
-            xrt.aaferrror = "n.a.";
+            xrt.aaferror = "n.a.";
             xrt.aasrc = sin;
             int nmetric;
 
             var arr = sin.Split(' ');
             if (arr.Length != 5)
             {
-                xrt.aaferrror = string.Format("length= {0}",arr.Length);
+                xrt.aaferror = string.Format("length= {0}",arr.Length);
             }
             else
             {
@@ -371,7 +371,7 @@ namespace DradaTo.AUtils
                 if (int.TryParse(arr[4], out nmetric))
                 {
                     xrt.Metric = nmetric;
-                    xrt.aaferrror = "";
+                    xrt.aaferror = "";
                 }
                 else
                     xrt.Metric = -1;

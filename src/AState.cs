@@ -34,11 +34,11 @@ namespace DradaTo.AUtils
     }
 
     /// <summary>
-    /// One row of the "route PRINT" table. aaferrror is empty when all five fields parsed.
+    /// One row of the "route PRINT" table. aaferror is empty when all five fields parsed.
     /// </summary>
     public class xosrout
     {
-        public string aaferrror;
+        public string aaferror;
         public string aasrc;
         public string NetxDest;
         public string NetxMask;

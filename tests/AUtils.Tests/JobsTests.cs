@@ -130,11 +130,11 @@ namespace DradaTo.AUtils.Tests
         public void Route_rows_parse_into_five_fields_and_only_metric_1001_is_a_candidate()
         {
             var row = ANet.intr_conv_net("0.0.0.0 0.0.0.0 172.17.0.1 172.17.5.10 1001");
-            Assert.Equal("", row.aaferrror);
+            Assert.Equal("", row.aaferror);
             Assert.True(ANet.intr_cand(row, null));
             Assert.False(ANet.intr_cand(ANet.intr_conv_net("10.1.0.0 255.255.0.0 172.17.0.1 172.17.5.10 0"), "172.17.5.10"));
-            Assert.Equal("length= 4", ANet.intr_conv_net("a b c d").aaferrror);
-            Assert.Equal("n.a.", ANet.intr_conv_net("a b c d x").aaferrror);
+            Assert.Equal("length= 4", ANet.intr_conv_net("a b c d").aaferror);
+            Assert.Equal("n.a.", ANet.intr_conv_net("a b c d x").aaferror);
         }
 
         [Fact]
