@@ -62,12 +62,12 @@ namespace DradaTo.AUtils
         /// only if addroute, appends fresh lines for active endpoints. Returns "" on success or
         /// "exc= message".
         /// </summary>
-        public static string HostFileUpdate(System.Text.StringBuilder sblog, bool addroute, string hostsPath, ANet_endp_bulk bulk)
+        public static string HostFileUpdate(System.Text.StringBuilder sblog, bool addroute, string hostsDir, ANet_endp_bulk bulk)
         {
             var sret = string.Empty;
 
             sblog.AppendLine("===***hst-addroute=" + addroute);
-            var hostpath = hostsPath + "hosts";
+            var hostpath = hostsDir + "hosts";
 
             string mysep = "      ";
             System.Collections.Generic.List<string> lstfresh = new System.Collections.Generic.List<string>();
@@ -233,13 +233,13 @@ namespace DradaTo.AUtils
         /// Older variant that only appends active entries that are missing and never removes lines.
         /// A line counts as present when it contains "ip name" with a single space as a substring.
         /// </summary>
-        private static string HostFileUpdate_old(System.Text.StringBuilder sb, string hostsPath, ANet_endp_bulk bulk)
+        private static string HostFileUpdate_old(System.Text.StringBuilder sb, string hostsDir, ANet_endp_bulk bulk)
         {
             var sret = string.Empty;
 
             sb.AppendLine("===***hst");
 
-            string hostpath = hostsPath + "hosts";
+            string hostpath = hostsDir + "hosts";
 
             string mysep =" ";
 
