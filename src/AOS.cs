@@ -243,7 +243,7 @@ namespace DradaTo.AUtils
 
             string mysep =" ";
 
-            System.Collections.Generic.List<string> addMap = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<string> lstfresh = new System.Collections.Generic.List<string>();
 
 
             Encoding xenc = Encoding.UTF8;
@@ -256,20 +256,20 @@ namespace DradaTo.AUtils
                 var x = bulk.list_endpoint[xidx];
                 if (x.isactive)
                 {
-                    addMap.Add(x.sip + mysep + x.saddr);
+                    lstfresh.Add(x.sip + mysep + x.saddr);
                 }
                 
             }
 
             try
             {
-                System.Collections.Generic.List<string> losthitallPulls = new System.Collections.Generic.List<string>();
-                System.Collections.Generic.List<string> ls2 = new System.Collections.Generic.List<string>();
-                ls2.AddRange(File.ReadAllLines(hostpath, xenc));
-                foreach (var item in addMap)
+                System.Collections.Generic.List<string> lstmissing = new System.Collections.Generic.List<string>();
+                System.Collections.Generic.List<string> lsthost = new System.Collections.Generic.List<string>();
+                lsthost.AddRange(File.ReadAllLines(hostpath, xenc));
+                foreach (var item in lstfresh)
                 {
                     bool xfound = false;
-                    foreach (var item2 in ls2)
+                    foreach (var item2 in lsthost)
                     {
                         xfound = item2.Contains(item);
                         if (xfound)
@@ -278,12 +278,12 @@ namespace DradaTo.AUtils
                         }
                     }
                     if (!xfound) {
-                        losthitallPulls.Add(item);
+                        lstmissing.Add(item);
                     }
                 }
 
-                sb.AppendLine("extra-cnt= " + losthitallPulls.Count);
-                if (losthitallPulls.Count < 1)
+                sb.AppendLine("extra-cnt= " + lstmissing.Count);
+                if (lstmissing.Count < 1)
                 {
                     sb.AppendLine("extra-zero, no change");
                     return sret;
@@ -295,7 +295,7 @@ namespace DradaTo.AUtils
 
                 using (StreamWriter xwriter = File.AppendText(hostpath))
                 {
-                    foreach (var iex1 in losthitallPulls)
+                    foreach (var iex1 in lstmissing)
                     {
                         sb.AppendLine(iex1);
                         xwriter.WriteLine(iex1);
