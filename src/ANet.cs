@@ -125,7 +125,6 @@ namespace DradaTo.AUtils
 
             NetworkInterface[] nifaceAll = NetworkInterface.GetAllNetworkInterfaces();
 
-            IPGlobalProperties  computerProperties  = IPGlobalProperties.GetIPGlobalProperties ();
             foreach (NetworkInterface niface in nifaceAll)
             {
                 // Stops after the first matching adapter, so when several match, the earlier one
