@@ -35,7 +35,7 @@ namespace DradaTo.AUtils
             return os.Version.Major < 6 && os.Version.Minor < 2; 
         }
 
-        private static void route_Add(System.Text.StringBuilder sb, StateNet stnet, string routeIp,string mask="")
+        private static void route_Add(StringBuilder sb, StateNet stnet, string routeIp,string mask="")
         {
             string stcmd = "route ";
             {
@@ -57,7 +57,7 @@ namespace DradaTo.AUtils
             ExecuteSilent(stcmd);
 
         }
-        private static void route_Delete(System.Text.StringBuilder sb, string routeIp)
+        private static void route_Delete(StringBuilder sb, string routeIp)
         {
             // The target is joined into a cmd.exe command line, so any cmd metacharacter or line
             // break makes the call log an error and return without running anything.
@@ -178,7 +178,7 @@ namespace DradaTo.AUtils
 
                             bool bfound = (addresses.Count > 0);
                             sb.AppendLine("==============begin gway");
-                            sb.AppendLine("gatewayAddresses.count=" + addresses.Count.ToString());
+                            sb.AppendLine("gatewayAddresses.count=" + addresses.Count);
                             if (bfound)
                             {
                                 foreach (GatewayIPAddressInformation address in addresses)
@@ -197,7 +197,7 @@ namespace DradaTo.AUtils
                     }
                 }
             }
-            sb.AppendLine("===result= " + ifIndex.ToString());
+            sb.AppendLine("===result= " + ifIndex);
             sb.AppendLine("===end=PrintInterfaceIndex");
 
             return ifIndex;
@@ -207,7 +207,7 @@ namespace DradaTo.AUtils
         /// Appends the full ipconfig output to the log. It reads stdout to the end before
         /// returning, which blocks until ipconfig closes its output.
         /// </summary>
-        public static void OS_ipconfig(System.Text.StringBuilder sb)
+        public static void OS_ipconfig(StringBuilder sb)
         {
             var p = new Process
             {
@@ -227,7 +227,7 @@ namespace DradaTo.AUtils
         /// Returns the "route PRINT" text as well as logging it. The gateway parsers depend on its
         /// column layout and on lines ending in CR.
         /// </summary>
-        public static string OS_route(System.Text.StringBuilder sb)
+        public static string OS_route(StringBuilder sb)
         {
 
             var p = new Process
@@ -251,7 +251,7 @@ namespace DradaTo.AUtils
         /// Scans the IPv4 route table between the header line ending in "Metric" and the next line
         /// ending in "===". It returns the gateway of the last row that passes intr_cand, or null.
         /// </summary>
-        public static string GetGateway(System.Text.StringBuilder sb,StateNet stsNet, string gw_meth1)
+        public static string GetGateway(StringBuilder sb,StateNet stsNet, string gw_meth1)
         {
 
             sb.AppendLine("accept_first-" + false);
@@ -378,7 +378,7 @@ namespace DradaTo.AUtils
             return xrt;
         }
 
-        public static string GetGatewayXp(System.Text.StringBuilder sb, StateNet stsNet)
+        public static string GetGatewayXp(StringBuilder sb, StateNet stsNet)
         {
 
             string gw = null;
@@ -499,10 +499,10 @@ namespace DradaTo.AUtils
             for (int xidx = 0; xidx < cntxendp; xidx++)
             {
                 var x = bulk.list_endpoint[xidx];
-                ANet.route_Delete(sb, x.sip);
+                route_Delete(sb, x.sip);
             }
-            ANet.route_Delete(sb, "10.1.0.0");
-            ANet.route_Add(sb, stsNet, "10.1.0.0", "mask 255.255.0.0");
+            route_Delete(sb, "10.1.0.0");
+            route_Add(sb, stsNet, "10.1.0.0", "mask 255.255.0.0");
 
             sb.AppendLine("===end routing");
 

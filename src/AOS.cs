@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -61,7 +62,7 @@ namespace DradaTo.AUtils
         /// only if addroute, appends fresh lines for active endpoints. Returns "" on success or
         /// "exc= message".
         /// </summary>
-        public static string HostFileUpdate(System.Text.StringBuilder sblog, bool addroute, string hostsDir, ANet_endp_bulk bulk)
+        public static string HostFileUpdate(StringBuilder sblog, bool addroute, string hostsDir, ANet_endp_bulk bulk)
         {
             var sret = string.Empty;
 
@@ -69,8 +70,8 @@ namespace DradaTo.AUtils
             var hostpath = hostsDir + "hosts";
 
             string mysep = "      ";
-            System.Collections.Generic.List<string> lstfresh = new System.Collections.Generic.List<string>();
-            var cntxendp = bulk.list_endpoint.Count();
+            List<string> lstfresh = new List<string>();
+            var cntxendp = bulk.list_endpoint.Count;
             sblog.AppendLine("===cntxendp-" + cntxendp);
             for (int xidx = 0; xidx < cntxendp; xidx++)
             {
@@ -86,7 +87,7 @@ namespace DradaTo.AUtils
             try
             {
 
-                System.Collections.Generic.List<xline> lstorigin_src = new System.Collections.Generic.List<xline>();
+                List<xline> lstorigin_src = new List<xline>();
 
                 // Reading the whole file before it is recreated keeps every unrelated line. If the
                 // read fails, nothing is written.
@@ -232,7 +233,7 @@ namespace DradaTo.AUtils
         /// Older variant that only appends active entries that are missing and never removes lines.
         /// A line counts as present when it contains "ip name" with a single space as a substring.
         /// </summary>
-        private static string HostFileUpdate_old(System.Text.StringBuilder sb, string hostsDir, ANet_endp_bulk bulk)
+        private static string HostFileUpdate_old(StringBuilder sb, string hostsDir, ANet_endp_bulk bulk)
         {
             var sret = string.Empty;
 
@@ -242,14 +243,14 @@ namespace DradaTo.AUtils
 
             string mysep =" ";
 
-            System.Collections.Generic.List<string> lstfresh = new System.Collections.Generic.List<string>();
+            List<string> lstfresh = new List<string>();
 
 
             Encoding xenc = Encoding.UTF8;
           
 
-            var cntxendp = bulk.list_endpoint.Count();
-            sb.AppendLine("===cntxendp-" + cntxendp.ToString());
+            var cntxendp = bulk.list_endpoint.Count;
+            sb.AppendLine("===cntxendp-" + cntxendp);
             for (int xidx = 0; xidx < cntxendp; xidx++)
             {
                 var x = bulk.list_endpoint[xidx];
@@ -262,8 +263,8 @@ namespace DradaTo.AUtils
 
             try
             {
-                System.Collections.Generic.List<string> lstmissing = new System.Collections.Generic.List<string>();
-                System.Collections.Generic.List<string> lsthost = new System.Collections.Generic.List<string>();
+                List<string> lstmissing = new List<string>();
+                List<string> lsthost = new List<string>();
                 lsthost.AddRange(File.ReadAllLines(hostpath, xenc));
                 foreach (var item in lstfresh)
                 {
